@@ -151,7 +151,7 @@ namespace BraneTec
 
             // The check runs asynchronously, so the main form can already be running when the
             // event fires.
-            AutoUpdater.Start("https://updates.example/BraneTec/main/version.xml");
+            AutoUpdater.Start(Environment.GetEnvironmentVariable("BRANETEC_UPDATE_URL") ?? "https://updates.example/BraneTec/main/version.xml");
 
             Application.Run(form);
         }
