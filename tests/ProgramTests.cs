@@ -19,15 +19,15 @@ namespace BraneTec.Tests
     public class ProgramTests
     {
         const string Root = "http://127.0.0.1:8766/";
-        static readonly ConcurrentDictionary<string, string> served = new ConcurrentDictionary<string, string>();
+        static readonly ConcurrentDictionary<string, byte[]> served = new ConcurrentDictionary<string, byte[]>();
         static readonly BlockingCollection<Action> mains = new BlockingCollection<Action>();
         static readonly string temp = Path.GetTempPath(), trace = temp + "PelroNorConfigura-installed.txt";
 
         static ProgramTests()
         {
             System.Diagnostics.Process.Start("mcs", "-out:setup.exe ../../../../stubs/update-server/Installer.cs").WaitForExit();
-            served["/setup.exe"] = "setup.exe";
-            served["/changelog.txt"] = "Fixed the widget.";
+            served["/setup.exe"] = File.ReadAllBytes("setup.exe");
+            served["/changelog.txt"] = Encoding.UTF8.GetBytes("Fixed the widget.");
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(Root);
             listener.Start();
@@ -36,8 +36,8 @@ namespace BraneTec.Tests
                 while (true)
                 {
                     HttpListenerContext context = listener.GetContext();
-                    context.Response.StatusCode = served.TryGetValue(context.Request.Url.AbsolutePath, out string body) ? 200 : 404;
-                    context.Response.Close(body == null ? new byte[0] : body.EndsWith(".exe") ? File.ReadAllBytes(body) : Encoding.UTF8.GetBytes(body), false);
+                    context.Response.StatusCode = served.TryGetValue(context.Request.Url.AbsolutePath, out byte[] body) ? 200 : 404;
+                    context.Response.Close(body ?? new byte[0], false);
                 }
             });
             new Thread(() => { foreach (Action main in mains.GetConsumingEnumerable()) main(); }) { IsBackground = true }.Start();
@@ -48,8 +48,8 @@ namespace BraneTec.Tests
         {
             File.Delete(temp + url);
             typeof(AutoUpdater).GetField("CheckForUpdateEvent", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            served["/version.xml"] = new XElement("item", new XElement("version", version), new XElement("url", Root + url),
-                changelog == null ? null : new XElement("changelog", Root + changelog)).ToString();
+            served["/version.xml"] = Encoding.UTF8.GetBytes(new XElement("item", new XElement("version", version), new XElement("url", Root + url),
+                changelog == null ? null : new XElement("changelog", Root + changelog)).ToString());
             Environment.SetEnvironmentVariable("BRANETEC_UPDATE_URL", version == null ? "http://127.0.0.1:1/" : Root + "version.xml");
             TaskCompletionSource<bool> main = new TaskCompletionSource<bool>();
             mains.Add(() => main.SetResult(typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null) == null));
