@@ -54,8 +54,9 @@ namespace BraneTec
             // below.
             AutoUpdater.CheckForUpdateEvent += delegate (UpdateInfoEventArgs updateInfo)
             {
-                // A null argument means the check itself failed, as opposed to finding no update.
-                if (updateInfo == null)
+                // A null argument or a set Error means the check itself failed, as opposed to finding
+                // no update.
+                if (updateInfo == null || updateInfo.Error != null)
                 {
                     MessageBox.Show("Unable to check for updates. Please try again later.", "Update Check Failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;

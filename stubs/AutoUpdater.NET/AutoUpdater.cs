@@ -19,7 +19,8 @@ namespace AutoUpdaterDotNET
     {
         public Version InstalledVersion, CurrentVersion;
         public string ChangelogURL, DownloadURL;
-        public bool IsUpdateAvailable => CurrentVersion > InstalledVersion;
+        public Exception Error;
+        public bool IsUpdateAvailable => Error == null && CurrentVersion > InstalledVersion;
     }
 
     public static class AutoUpdater
@@ -29,7 +30,7 @@ namespace AutoUpdaterDotNET
         public static Size UpdateFormSize;
 
         /// <summary>
-        /// Raised on the UI thread when a check ends, with null when the check failed.
+        /// Raised on the UI thread when a check ends, with Error set when the check failed.
         /// </summary>
         public static event Action<UpdateInfoEventArgs> CheckForUpdateEvent;
 
@@ -51,7 +52,7 @@ namespace AutoUpdaterDotNET
                 };
             };
             worker.RunWorkerCompleted += (sender, e) =>
-                CheckForUpdateEvent?.Invoke(e.Error == null ? (UpdateInfoEventArgs)e.Result : null);
+                CheckForUpdateEvent?.Invoke(e.Error == null ? (UpdateInfoEventArgs)e.Result : new UpdateInfoEventArgs { Error = e.Error });
             worker.RunWorkerAsync();
         }
 
