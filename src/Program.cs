@@ -1,9 +1,7 @@
 using System;
 using System.Drawing;
 using System.Net.Http;
-using System.Text.Json;
 using System.Windows.Forms;
-using System.Windows.Forms.VisualStyles;
 using AutoUpdaterDotNET;
 
 namespace BraneTec
